@@ -134,13 +134,14 @@ namespace BepInEx.Configuration
                 throw new ArgumentException($"'{section}' / '{key}' can't be written to a config file.");
             if (_entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
 
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue);
+            T value = defaultValue;
             if (_text.TryGetValue(section, out var keys) && keys.TryGetValue(key, out var stored))
             {
                 // A stored text that isn't a T leaves the default.
-                try { entry.Value = (T)Convert.ChangeType(stored, typeof(T), CultureInfo.InvariantCulture); }
+                try { value = (T)Convert.ChangeType(stored, typeof(T), CultureInfo.InvariantCulture); }
                 catch (FormatException) { }
             }
+            var entry = new ConfigEntry<T>(this, section, key, value);
             _entries[(section, key)] = entry;
             Store(section, key, entry.Text);
             return entry;
