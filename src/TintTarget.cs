@@ -124,7 +124,7 @@ internal sealed class TintTarget
         var creature = player.GetHoverCreature();
         // A creature more than 20 units from the player is never targeted, nor is one that has no
         // VisEquipment or matches no stand or companion.
-        return creature && Vector3.Distance(creature.transform.position, player.transform.position) <= 20f
+        return creature && Vector3.Distance(creature.transform.position, player.transform.position) <= ArmorColorConfig.PointRange
             ? TintTarget.ForVis(creature.GetComponent<VisEquipment>()) : null;
     }
 
@@ -162,8 +162,8 @@ internal sealed class TintTarget
                         if (name.Length == 0) name = zdo.GetString("HC_Name", "");
                         if (name.Length == 0)
                         {
-                            var go = Vis.GetComponent<Character>();
-                            if (go) name = go.GetHoverName();
+                            var character = Vis.GetComponent<Character>();
+                            if (character) name = character.GetHoverName();
                         }
                         return string.IsNullOrEmpty(name) ? "Companion" : name;
                     }
@@ -211,7 +211,7 @@ internal sealed class TintTarget
             var item = FindItem(Player, itemName);
             if (item != null) ItemColorSync.SetItemColor(item, color);
             // The broadcast is sent even when no matching inventory item was found.
-            ItemColorSync.BroadcastColor(Player , itemName , color);
+            ItemColorSync.BroadcastColor(Player, itemName, color);
             return null;
         }
 
@@ -233,7 +233,7 @@ internal sealed class TintTarget
             ArmorColorConfig.ClearColor(player, itemName);
             var item = FindItem(Player, itemName);
             if (item != null) ItemColorSync.ClearItemColor(item);
-            ItemColorSync.BroadcastReset(Player , itemName);
+            ItemColorSync.BroadcastReset(Player, itemName);
             return null;
         }
 
