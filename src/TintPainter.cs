@@ -328,8 +328,8 @@ internal sealed class TintPainter
             _tinted.Remove(key);
         }
 
-        long id = source.GetInstanceID();
-        if (_failed.Contains((int)id)) return null;
+        int id = source.GetInstanceID();
+        if (_failed.Contains(id)) return null;
 
         try
         {
@@ -345,7 +345,7 @@ internal sealed class TintPainter
         catch (System.Exception e)
         {
             // Compressed formats, unreadable textures and so on - leave the piece natural.
-            _failed.Add((int)id);
+            _failed.Add(id);
             _logError($"Could not recolor texture '{source.name}': {e.Message}");
             return null;
         }
