@@ -51,7 +51,7 @@ namespace ValheimArmorColors
         /// Equipment signature from the last rebuild; Update compares it each frame to catch gear
         /// changes.
         /// </summary>
-        private string _lastEquipHash = "";
+        private string _lastEquipSignature = "";
 
         /// <summary>
         /// The working color, the last stored color shown in the Saved swatch, and the hex text
@@ -102,7 +102,7 @@ namespace ValheimArmorColors
                     Retarget(false, false);
                     if (lost) _note = "That is no longer there. Showing your own items.";
                 }
-                else if (Slots.Signature(_target.Vis) != _lastEquipHash)
+                else if (Slots.Signature(_target.Vis) != _lastEquipSignature)
                 {
                     RefreshEquippedItems();
                 }
@@ -385,7 +385,7 @@ namespace ValheimArmorColors
             _selectedIndex = -1;
             // The signature is blanked first, so an early return leaves no stale match for Update
             // to trust.
-            _lastEquipHash = "";
+            _lastEquipSignature = "";
 
             if (_target == null || !_target.IsValid) return;
 
@@ -401,7 +401,7 @@ namespace ValheimArmorColors
             }
 
             // The signature is taken after the list is built, so it describes what is shown.
-            _lastEquipHash = Slots.Signature(_target.Vis);
+            _lastEquipSignature = Slots.Signature(_target.Vis);
         }
 
         private void SelectItem(int index)
