@@ -46,7 +46,7 @@ namespace ValheimArmorColors
                 gameObject.AddComponent<ColorPickerUI>();
                 gameObject.AddComponent<ArmorTintManager>();
 
-                Log.LogInfo("ArmorColors 1.2.0 loaded. Numpad * = color picker; aim at a companion or armor stand first to color theirs.");
+                Log.LogInfo($"{PluginName} {PluginVersion} loaded. Numpad * = color picker; aim at a companion or armor stand first to color theirs.");
             }
             catch (Exception e)
             {
