@@ -71,8 +71,7 @@ namespace ArmorColors.Example
                 case "remote" when args.Length == 2 && scene.Remote(args[0], args[1]):
                     break;
                 case "prefabs":
-                    // What a settings manager does in the game: changes the entry's value.
-                    scene.Plugin.Config.Bind("General", "CompanionPrefabs", "", "").Value = rest;
+                    scene.CompanionPrefabs(rest);
                     break;
                 case "frames" when int.TryParse(rest, out int count) && count > 0:
                     Engine.RunFrames(count);

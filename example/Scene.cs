@@ -93,6 +93,9 @@ namespace ArmorColors.Example
             Equip(slot, null);
         }
 
+        /// <summary>What a settings manager does in the game: changes the CompanionPrefabs entry.</summary>
+        public void CompanionPrefabs(string names) => Plugin.Config.Bind("General", "CompanionPrefabs", "", "").Value = names;
+
         /// <summary>Puts the crosshair on the stand, the companion or nothing.</summary>
         public void Aim(string what)
         {

@@ -263,7 +263,7 @@ namespace ArmorColors.Tests
         public void Companion_prefabs_are_read_again_on_change_and_colours_come_back_at_the_next_start()
         {
             var s = new Started();
-            s.Scene.Plugin.Config.Bind("General", "CompanionPrefabs", "", "").Value = "dhack_companion";
+            s.Scene.CompanionPrefabs("dhack_companion");
             s.Scene.Aim("companion");
             s.Press(KeyCode.KeypadMultiply);
             Assert.Equal("⚔  Ragnar's Armor Colors", s.Window[0]);

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using ArmorColors.Example;
 using BepInEx.Configuration;
 using UnityEngine;
 using ValheimArmorColors;
@@ -17,9 +18,6 @@ namespace ArmorColors.Tests
 {
     public class RuleTests
     {
-        private static readonly int ColorId = Shader.PropertyToID("_Color");
-        private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
-
         [Fact]
         public void Config_parses_with_or_without_alpha_clamps_and_reads_back_what_it_writes()
         {
@@ -75,12 +73,12 @@ namespace ArmorColors.Tests
             var theirs = NewMaterial(null);
             var painter = new TintPainter(message => { });
             Paint(painter, owner, (mine, new Color(1f, 0f, 0f)), (theirs, new Color(1f, 0f, 0f)));
-            theirs.SetColor(ColorId, new Color(0f, 1f, 0f));
+            theirs.SetColor(Scene.ColorId, new Color(0f, 1f, 0f));
 
             Paint(painter, owner);
 
-            Assert.Equal(new Color(0.5f, 0.5f, 0.5f), mine.GetColor(ColorId));
-            Assert.Equal(new Color(0f, 1f, 0f), theirs.GetColor(ColorId));
+            Assert.Equal(new Color(0.5f, 0.5f, 0.5f), mine.GetColor(Scene.ColorId));
+            Assert.Equal(new Color(0f, 1f, 0f), theirs.GetColor(Scene.ColorId));
             Assert.Equal(0, painter.ChangeCount(owner));
         }
 
@@ -94,18 +92,18 @@ namespace ArmorColors.Tests
             var painter = new TintPainter(message => { });
 
             Paint(painter, owner, (first, red), (second, red));
-            var copy = first.GetTexture(MainTexId);
-            Assert.Same(copy, second.GetTexture(MainTexId));
+            var copy = first.GetTexture(Scene.MainTexId);
+            Assert.Same(copy, second.GetTexture(Scene.MainTexId));
             Assert.Equal(1, painter.CopyCount);
 
             Paint(painter, owner, (first, red));
             painter.DestroyUnused(0f);
-            Assert.Same(source, second.GetTexture(MainTexId));
+            Assert.Same(source, second.GetTexture(Scene.MainTexId));
             Assert.True(copy);
 
             Paint(painter, owner);
             painter.DestroyUnused(0f);
-            Assert.Same(source, first.GetTexture(MainTexId));
+            Assert.Same(source, first.GetTexture(Scene.MainTexId));
             Assert.False(copy);
             Assert.Equal(0, painter.CopyCount);
         }
@@ -122,7 +120,7 @@ namespace ArmorColors.Tests
             Paint(painter, owner, (material, new Color(1f, 0f, 0f)));
             Paint(painter, owner, (material, new Color(0f, 1f, 0f)));
 
-            Assert.Same(broken, material.GetTexture(MainTexId));
+            Assert.Same(broken, material.GetTexture(Scene.MainTexId));
             Assert.Equal(new[] { "Could not recolor texture 'broken': A 0x0 render texture can't be made." }, errors);
         }
 
@@ -179,15 +177,15 @@ namespace ArmorColors.Tests
             s.Scene.Me.m_playerName = "Ole";
             ArmorColorConfig.SetColor("Ole", "ArmorIronChest", new Color(1f, 0f, 0f));
             s.Frames();
-            Assert.NotEqual(new Color(1f, 0f, 0f), Started.Worn(s.Scene.Me, "ArmorIronChest").GetColor(ColorId));
+            Assert.NotEqual(new Color(1f, 0f, 0f), Started.Worn(s.Scene.Me, "ArmorIronChest").GetColor(Scene.ColorId));
         }
 
         /// <summary>A grey material with the texture as its _MainTex.</summary>
         private static Material NewMaterial(Texture texture)
         {
             var material = new Material(Shader.Find("Custom/Creature"));
-            material.SetColor(ColorId, new Color(0.5f, 0.5f, 0.5f));
-            if (texture != null) material.SetTexture(MainTexId, texture);
+            material.SetColor(Scene.ColorId, new Color(0.5f, 0.5f, 0.5f));
+            if (texture != null) material.SetTexture(Scene.MainTexId, texture);
             return material;
         }
 
@@ -198,7 +196,7 @@ namespace ArmorColors.Tests
             foreach (var (material, tint) in tints)
             {
                 painter.Color(material, tint);
-                painter.Texture(material, MainTexId, tint);
+                painter.Texture(material, Scene.MainTexId, tint);
             }
             painter.End();
         }
